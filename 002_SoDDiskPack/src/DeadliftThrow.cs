@@ -35,6 +35,114 @@ namespace SoDDiskPack
         private float farSince = -1f;   // when the dragged body was first seen far from the player
         private bool anyWasDragging;
 
+        private void Update()
+        {
+            try
+            {
+                // Any drag, with or without the disk: who is dragged and the part held are kept
+                // so a drag that ends without a throw can be watched.
+                RigidbodyDragObject any = InteractionController.Instance?.currentlyDragging;
+                bool anyDragging = any != null && any.dragIsActive;
+                if (anyDragging)
+                {
+                    if (!anyWasDragging)
+                    {
+                        dragReported = false;
+                        farSince = -1f;
+                    }
+                    if (any.ai != null && any.ai.human != null)
+                    {
+                        dragWho = any.ai.human;
+                    }
+                    dragHeld = any.targetRigidbody;
+                    DragWatch(any);
+                }
+                else if (anyWasDragging)
+                {
+                    LetGo();
+                }
+                anyWasDragging = anyDragging;
+
+                // A press is read once, whether or not it throws.
+                bool pressed = DeadliftPrompt.Requested || ButtonDown();
+                DeadliftPrompt.Requested = false;
+                bool dragging = DeadliftThrowSettings.Dragging(out RigidbodyDragObject drag);
+                // A press in the frame the drag began does not throw.
+                if (dragging && wasDragging && pressed)
+                {
+                    Throw(drag);
+                    dragging = false;
+                    anyWasDragging = false;
+                }
+                wasDragging = dragging;
+            }
+            catch (System.Exception e)
+            {
+                Plugin.L.LogInfo("[DEADLIFT] throw: " + e.Message);
+            }
+            Watch();
+        }
+
+        // The thrown body keeps its velocity for a few physics frames while the ragdoll relaxes.
+        private void FixedUpdate()
+        {
+            if (framesLeft <= 0)
+            {
+                return;
+            }
+            framesLeft--;
+            foreach (Rigidbody rb in flying)
+            {
+                if (rb != null && !rb.isKinematic)
+                {
+                    rb.velocity = velocity;
+                }
+            }
+        }
+
+        // The ThrowButton action, its id looked up once: -2 not looked up yet, -1 no such action.
+        private bool ButtonDown()
+        {
+            InputController input = InputController.Instance;
+            if (input == null)
+            {
+                return false;
+            }
+            if (actionId == -2)
+            {
+                actionId = input.GetActionId(DeadliftThrowSettings.Action.Value);
+            }
+            return actionId >= 0 && input.GetButtonDown(actionId);
+        }
+
+        // Ends the drag and sends every loose part along the view, lifted by ThrowLift, at
+        // ThrowSpeed plus the game's throwing power; then watches where the body comes to rest.
+        private void Throw(RigidbodyDragObject drag)
+        {
+            Human who = drag.ai.human;
+            Transform view = Camera.main != null ? Camera.main.transform : Player.Instance.transform;
+            float power = UpgradeEffectController.Instance != null
+                ? UpgradeEffectController.Instance.GetUpgradeEffect(SyncDiskPreset.Effect.throwingPower) : 0f;
+            float speed = DeadliftThrowSettings.Speed.Value + power;
+            velocity = (view.forward + Vector3.up * DeadliftThrowSettings.Lift.Value).normalized * speed;
+            Rigidbody held = drag.targetRigidbody;
+            drag.CancelDrag();
+            flying = who.GetComponentsInChildren<Rigidbody>();
+            framesLeft = 3;
+            // The throw is not a let go.
+            dragWho = null;
+            dragHeld = null;
+            watched = held != null ? held : (flying.Length > 0 ? flying[0] : null);
+            watchedParts = flying;
+            watchedName = who.GetCitizenName();
+            watchedDead = who.isDead;
+            watchUntil = Time.time + 10f;
+            stillSince = -1f;
+            watchedDrop = false;
+            Plugin.L.LogInfo("[DEADLIFT] threw " + watchedName + " at " + speed.ToString("0.0") + " m/s along " + velocity.normalized
+                             + " (" + flying.Length + " body parts)");
+        }
+
         // Starts watching the body of the citizen whose drag just ended, for
         // up to 10 seconds.
         private void LetGo()

@@ -269,6 +269,7 @@ public class HeavyweightPush : MonoBehaviour
 
 // Deadlift: move faster while dragging a body. The speeds are raised while
 // the drag is live.
+[HarmonyPatch]
 public class DeadliftMover : MonoBehaviour
 {
     public DeadliftMover(System.IntPtr p) : base(p) { }
