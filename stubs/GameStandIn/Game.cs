@@ -338,13 +338,14 @@ public class Player : Human
     public float crouchedTransition;
     public float desiredWalkSpeed = 2f, desiredRunSpeed = 4f;
 
-    /// <summary>Each frame the player writes its locomotion speeds.</summary>
+    /// <summary>While dragging, each frame the player writes its locomotion speeds, slowed by the load.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (fps == null) return;
-        fps.m_WalkSpeed = desiredWalkSpeed;
-        fps.m_RunSpeed = desiredRunSpeed;
+        var drag = InteractionController.Instance?.currentlyDragging;
+        if (fps == null || drag == null || !drag.dragIsActive) return;
+        fps.m_WalkSpeed = desiredWalkSpeed * 0.5f;
+        fps.m_RunSpeed = desiredRunSpeed * 0.5f;
     }
 }
 
@@ -431,13 +432,13 @@ public class Interactable : Il2CppObjectBase
     public Dictionary<InteractablePreset.InteractionKey, InteractableCurrentAction> currentActions = new();
     public System.Collections.Generic.List<string> performed = new();
 
-    /// <summary>Offers each of the preset's actions on its key.</summary>
+    /// <summary>Offers each of the preset's actions on its key; a body is offered for dragging once dead.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCurrentActions()
     {
         currentActions.Clear();
         foreach (var a in preset?.actions ?? new List<InteractablePreset.InteractionAction>())
-            if (!currentActions.ContainsKey(a.GetInteractionKey()))
+            if (!currentActions.ContainsKey(a.GetInteractionKey()) && (a.interactionName != "Drag" || isActor is Human { isDead: true }))
                 currentActions.Add(a.GetInteractionKey(), new InteractableCurrentAction { currentAction = a, display = true, enabled = true });
     }
 

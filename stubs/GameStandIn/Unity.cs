@@ -248,7 +248,8 @@ namespace UnityEngine
         {
             var dir = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (var c in Colliders)
+            // As in the engine, a collider the ray starts inside is not hit.
+            foreach (var c in Colliders.Where(c => origin != Vector3.Max(c.Min, Vector3.Min(origin, c.Max))))
                 if (Slab(origin, dir, c.Min, c.Max, out float d, out Vector3 n) && d <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = d, normal = n, point = origin + dir * d });
             return hits.ToArray();
@@ -430,6 +431,10 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
         public static Vector3 operator *(float f, Vector3 a) => a * f;
         public static Vector3 operator /(Vector3 a, float f) => new(a.x / f, a.y / f, a.z / f);
+        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector3 v && v == this;
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 }

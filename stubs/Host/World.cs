@@ -19,8 +19,12 @@ namespace Host
             InteriorCreator.Instance.StartLoading();
         }
 
+        /// <summary>A new city; the last one's game objects and shops are destroyed, the loader's are kept.</summary>
         public static void Build()
         {
+            foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>())
+                if (go.name != "BepInEx_Manager") Object.Destroy(go);
+            foreach (var menu in Resources.FindObjectsOfTypeAll<MenuPreset>()) Object.Destroy(menu);
             Toolbox.Instance = Make<Toolbox>("Toolbox");
             GameplayControls.Instance = Make<GameplayControls>("GameplayControls");
             SessionData.Instance = Make<SessionData>("SessionData");
@@ -62,8 +66,12 @@ namespace Host
             clinic.syncDisks.Add(lockpicker);
             var trader = new MenuPreset { name = "BlackMarketTrader" };
             trader.syncDisks.Add(lockpicker);
-            new RetailItemPreset { name = "Coffee", hydration = 0.2f, alertness = 0.3f, energy = -0.05f };
-            new RetailItemPreset { name = "Sandwich", nourishment = 0.4f };
+            // Item presets are assets, loaded once per launch.
+            if (Resources.FindObjectsOfTypeAll<RetailItemPreset>().Length == 0)
+            {
+                new RetailItemPreset { name = "Coffee", hydration = 0.2f, alertness = 0.3f, energy = -0.05f };
+                new RetailItemPreset { name = "Sandwich", nourishment = 0.4f };
+            }
 
             var city = CityData.Instance;
             city.cityName = "Standin";
