@@ -34,7 +34,9 @@ namespace SoDMods.Tests
             Assert.True(World.Target.ai.ko);
             // The hit's force (x1.5 on the damage, x1.5 on the knock-out), then the push two steps later.
             Assert.All(Parts(World.Target), rb => Assert.Equal(2.25f, rb.velocity.x, 3));
-            Game.Frames(2);
+            Game.Frames(1);
+            Assert.All(Parts(World.Target), rb => Assert.Equal(0f, rb.velocity.y));
+            Game.Frames(1);
             var push = new Vector3(1f, 0.25f, 0f).normalized * 2f;
             Assert.All(Parts(World.Target), rb => Assert.Equal(2.25f + push.x, rb.velocity.x, 3));
             Assert.All(Parts(World.Target), rb => Assert.Equal(push.y, rb.velocity.y, 3));
@@ -105,13 +107,14 @@ namespace SoDMods.Tests
             var expected = new Vector3(0f, 0.25f, 1f).normalized * 7f;
             Assert.All(Parts(target), rb => Assert.Equal(expected, rb.velocity));
 
-            // The ThrowButton action throws too.
-            Game.Log.Clear();
+            // The ThrowButton action throws too, and the game's throwing power adds to the speed.
+            UpgradesController.Instance.InstallSyncDisk(new SyncDiskPreset { name = "Strong Arm",
+                mainEffect1 = SyncDiskPreset.Effect.throwingPower, mainEffect1Value = 3f }, 1);
             World.Drag(target);
             Game.Frames(1);
             InputController.Instance.Press("Secondary");
             Game.Frames(1);
-            Assert.True(Game.Logged("[DEADLIFT] threw Tom Reed"));
+            Assert.True(Game.Logged("[DEADLIFT] threw Tom Reed at 10.0 m/s"));
         }
 
         [Fact]

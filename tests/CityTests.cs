@@ -80,7 +80,7 @@ namespace SoDMods.Tests
         }
 
         [Fact]
-        public void D13_Fines_are_rounded_and_never_below_zero()
+        public void D13_Fines_are_rounded_clamped_and_only_positive_ones_cut()
         {
             Game.NewCity();
             World.Install("Low Profile");
@@ -89,7 +89,7 @@ namespace SoDMods.Tests
             LowProfile.FineCut.Value = 2f;
             try { Assert.Equal(0, new StatusController.StatusCount { finePerCount = 50 }.GetPenaltyAmount()); }
             finally { LowProfile.FineCut.Value = 0.25f; }
-            Assert.Equal(0, new StatusController.StatusCount { finePerCount = 0 }.GetPenaltyAmount());
+            Assert.Equal(-4, new StatusController.StatusCount { finePerCount = -4 }.GetPenaltyAmount());
         }
 
         [Fact]

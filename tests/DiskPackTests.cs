@@ -11,7 +11,6 @@ namespace SoDMods.Tests
 {
     public class DiskPackTests
     {
-        internal static SyncDiskPreset Disk(string name) => Toolbox.Instance.allSyncDisks.FirstOrDefault(d => d.name == name);
         internal static void Upgrade(UpgradesController.Upgrades u, int times = 1)
         {
             for (int i = 0; i < times; i++) UpgradesController.Instance.UpgradeSyncDisk(u);
@@ -25,7 +24,7 @@ namespace SoDMods.Tests
             foreach (var line in new[] { "[Prowler]", "CrouchSpeed = 1.75", "ThrowSpeed = 7", "[EasyDrag]", "FineReduction = 0.25",
                 "MinimumClues = 2", "PinNamedPerson = True", "TierSlots = 1,2,3", "MaxInventorySlots = 18" })
                 Assert.Contains(line, cfg);
-            Assert.NotNull(Disk("alnotra.sod.diskpack_Prowler"));
+            Assert.NotNull(Game.Disk("alnotra.sod.diskpack_Prowler"));
             foreach (var method in new[] { AccessTools.Method(typeof(FirstPersonItemController), "SetSlotSize"), AccessTools.Method(typeof(Toolbox), "Start"),
                 AccessTools.Method(typeof(UpgradeEffectController), "OnSyncDiskChange"), AccessTools.Method(typeof(Player), "Update"),
                 AccessTools.Method(typeof(Citizen), "RecieveDamage"), AccessTools.Method(typeof(NewAddress), "SetTargetMode") })
@@ -42,12 +41,12 @@ namespace SoDMods.Tests
             var clinic = Resources.FindObjectsOfTypeAll<MenuPreset>().First(m => m.name == "SyncClinic");
             foreach (var def in Plugin.Disks().Where(d => d.Key != "TailoredCoat"))
             {
-                var preset = Disk("alnotra.sod.diskpack_" + def.DiskName);
+                var preset = Game.Disk("alnotra.sod.diskpack_" + def.DiskName);
                 Assert.NotNull(preset);
                 Assert.Contains(preset, clinic.syncDisks);
             }
             // Set Enabled = False in the settings: not registered.
-            Assert.Null(Disk("alnotra.sod.diskpack_Tailored Coat"));
+            Assert.Null(Game.Disk("alnotra.sod.diskpack_Tailored Coat"));
 
             Assert.Equal(-1, Plugin.LevelOf("_Connoisseur"));
             var up = World.Install("Connoisseur");
@@ -75,7 +74,7 @@ namespace SoDMods.Tests
             Assert.Contains("=== disable pass complete, 1 of 2 names matched ===", string.Join("\n", Game.StartLog));
             Assert.Contains("=== remove pass complete: 1 from Toolbox, 2 across 2 menu presets ===", string.Join("\n", Game.StartLog));
             Game.NewCity();
-            Assert.False(Disk("Lockpicker").disabled);
+            Assert.False(Game.Disk("Lockpicker").disabled);
         }
 
         private static int Normal() => FirstPersonItemController.Instance.slots.Count(s => s.isStatic == Slot.StaticSlot.Normal);

@@ -44,6 +44,7 @@ namespace SoDMods.Tests
             Log.Clear();
         }
 
+        public static SyncDiskPreset Disk(string name) => Toolbox.Instance.allSyncDisks.FirstOrDefault(d => d.name == name);
         public static bool Logged(string part) => Log.Any(l => l.Contains(part));
         public static void Frames(int n) => UnityEngine.Frames.Step(n);
     }

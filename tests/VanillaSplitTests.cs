@@ -11,8 +11,6 @@ namespace SoDMods.Tests
 {
     public class VanillaSplitTests
     {
-        private static SyncDiskPreset Disk(string name) => Toolbox.Instance.allSyncDisks.FirstOrDefault(d => d.name == name);
-
         [Fact]
         public void V1_Load_binds_its_settings_and_patches_the_game()
         {
@@ -30,7 +28,7 @@ namespace SoDMods.Tests
         public void V2_Each_split_disk_is_its_parents_branch_with_its_tiers_price_and_shops()
         {
             Game.NewCity();
-            var disk = Disk("Urbex Addresses");
+            var disk = Game.Disk("Urbex Addresses");
             Assert.Equal(SyncDiskPreset.Effect.MoneyForAddresses, disk.mainEffect1);
             Assert.Equal(40f, disk.mainEffect1Value);
             Assert.Equal("Address bounty", disk.mainEffect1Name);
@@ -53,14 +51,14 @@ namespace SoDMods.Tests
             Assert.Contains(Game.StartLog, l => l.Contains("[LOOT] first call, allSyncDisks=") && l.Contains("parents present=1"));
             Game.NewCity();
             Assert.False(Game.Logged("[LOOT] first call"));
-            Assert.Null(Disk("Urbex"));
-            Assert.NotNull(Disk("Urbex Blueprints"));
+            Assert.Null(Game.Disk("Urbex"));
+            Assert.NotNull(Game.Disk("Urbex Blueprints"));
             Plugin.RemoveParents.Value = false;
             try
             {
                 Game.NewCity();
-                Assert.NotNull(Disk("Urbex"));
-                Assert.NotNull(Disk("Urbex Blueprints"));
+                Assert.NotNull(Game.Disk("Urbex"));
+                Assert.NotNull(Game.Disk("Urbex Blueprints"));
             }
             finally { Plugin.RemoveParents.Value = true; }
         }
@@ -122,7 +120,8 @@ namespace SoDMods.Tests
             var file = File.ReadAllLines(Path.Combine(Game.ConfigDir, "alnotra.sod.vanillasplit.retro.txt"));
             Assert.Contains($"Standin-{CityData.Instance.seed}|MoneyForAddresses=2", file);
 
-            // A second disk of the same kind is a raise and pays nothing.
+            // A second disk of the same kind is a raise and pays nothing, even for a new find.
+            GameplayController.Instance.factList[2].isFound = true;
             World.Install("Urbex Addresses");
             Assert.Equal(80, money.money);
         }
@@ -146,6 +145,12 @@ namespace SoDMods.Tests
             World.Install("Urbex Passcodes");
             Assert.Equal(0, GameplayController.Instance.money);
             Assert.True(Game.Logged("nothing new since the last payout"));
+
+            Game.NewCity();   // the later save again: its passcodes were paid
+            CityData.Instance.seed = seed;
+            GameplayController.Instance.acquiredPasscodes.Add("9999");
+            World.Install("Urbex Passcodes");
+            Assert.Equal(0, GameplayController.Instance.money);
 
             Plugin.InstallPayout.Value = false;
             try

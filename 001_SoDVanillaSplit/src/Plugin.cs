@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -29,6 +30,6 @@ public class Plugin : BasePlugin
         var harmony = new Harmony(GUID);
         harmony.PatchAll();
         MotivesCompat.Hook(harmony);
-        L.LogInfo($"{GUID} loaded: {Splits.Table.Length} split disks, RemoveParents={RemoveParents.Value}");
+        L.LogInfo($"{GUID} loaded: settings in {Config.ConfigFilePath}, {harmony.GetPatchedMethods().Count()} methods patched");
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -47,14 +48,15 @@ public class Plugin : BasePlugin
         Thumbscrews.Register();
         foreach (var def in Disks()) Register(def);
 
-        new Harmony(GUID).PatchAll();
+        var harmony = new Harmony(GUID);
+        harmony.PatchAll();
         AddComponent<ProwlerMover>();
         AddComponent<HeavyweightPush>();
         AddComponent<DeadliftMover>();
         AddComponent<DeadliftThrow>();
         AddComponent<EasyDrag>();
         ConfigWatch.Start(this);
-        L.LogInfo($"{GUID} loaded");
+        L.LogInfo($"{GUID} loaded: settings in {Cfg.ConfigFilePath}, {harmony.GetPatchedMethods().Count()} methods patched");
     }
 
     // One definition per disk; the tiers of the disks marked TiersInCode are worked out by the plug-in.
