@@ -27,7 +27,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     public class ManualLogSource
     {
@@ -47,7 +47,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 
     public static class Logger
@@ -100,7 +99,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
             : base(file, definition, description) { value = defaultValue; }
 
-        public event EventHandler SettingChanged;
         public override Type SettingType => typeof(T);
 
         public T Value
@@ -110,7 +108,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -215,14 +212,12 @@ namespace BepInEx.Unity.IL2CPP
         public Configuration.ConfigFile Config { get; }
 
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         /// <summary>Adds a behaviour of the plug-in's to the loader's own game object.</summary>
         public T AddComponent<T>() where T : UnityEngine.Component
         {
             manager ??= new UnityEngine.GameObject("BepInEx_Manager");
-            if (!Il2CppInterop.Runtime.Injection.ClassInjector.IsTypeRegisteredInIl2Cpp(typeof(T)))
-                Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp(typeof(T));
+            Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp(typeof(T));
             return manager.AddComponent<T>();
         }
     }

@@ -120,11 +120,9 @@ public class CityData : MonoBehaviour
 public class InteriorCreator : MonoBehaviour
 {
     public static InteriorCreator Instance;
-    public bool loaded;
-
-    /// <summary>Builds the city's interiors; loot is drawn from Toolbox.allSyncDisks.</summary>
+    /// <summary>The city load: the stand-in has no interiors to build, and draws its loot from Toolbox.allSyncDisks as the game does.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StartLoading() => loaded = true;
+    public void StartLoading() { }
 }
 
 public class CitizenBehaviour : MonoBehaviour
@@ -211,9 +209,9 @@ public class Evidence : Il2CppObjectBase
 {
     public enum DataKey
     {
-        name, photo, firstName, surName, fullName, initials, descriptors, bodyType, voice, expression, accessory,
+        name, photo, firstName, surName, fullName, descriptors, bodyType, voice, expression, accessory,
         clothing, features, eyes, hair, gender, home, business, sleep, routine, residence, dayLocations,
-        findLocations, recentSightings, age, height,
+        findLocations, recentSightings,
     }
 
     public string evID = Guid.NewGuid().ToString();
@@ -556,8 +554,8 @@ public class UpgradeEffectController : MonoBehaviour
 public class InventorySquareController : MonoBehaviour
 {
     public FirstPersonItemController.InventorySlot slot;
-    public int updates;
-    public void OnUpdateContent() => updates++;
+    /// <summary>Redraws the square; the stand-in draws nothing.</summary>
+    public void OnUpdateContent() { }
 }
 
 public class FirstPersonItemController : MonoBehaviour

@@ -18,7 +18,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer == IntPtr.Zero ? NewPointer() : pointer; }
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => (T)this;
     }
 }
 
@@ -62,7 +61,6 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         private static readonly HashSet<System.Type> registered = new();
-        public static bool IsTypeRegisteredInIl2Cpp(System.Type t) => registered.Contains(t);
         public static void RegisterTypeInIl2Cpp(System.Type t) => registered.Add(t);
     }
 }
@@ -90,7 +88,6 @@ namespace Il2CppSystem.Collections.Generic
         public void Add(T item) => inner.Add(item);
         public bool Remove(T item) => inner.Remove(item);
         public void RemoveAt(int i) => inner.RemoveAt(i);
-        public void Insert(int i, T item) => inner.Insert(i, item);
         public bool Contains(T item) => inner.Contains(item);
         public void Clear() => inner.Clear();
         public IEnumerator<T> GetEnumerator() => inner.GetEnumerator();
@@ -105,7 +102,6 @@ namespace Il2CppSystem.Collections.Generic
         public void Add(TKey key, TValue value) => inner.Add(key, value);
         public bool ContainsKey(TKey key) => inner.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => inner.TryGetValue(key, out value);
-        public bool Remove(TKey key) => inner.Remove(key);
         public void Clear() => inner.Clear();
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => inner.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => inner.GetEnumerator();

@@ -26,9 +26,8 @@ namespace SOD.Common.Helpers.DialogObjects
 
     public sealed class CustomDialog
     {
-        internal CustomDialog(DialogPreset preset, string text, IDialogLogic logic) { Preset = preset; Text = text; Logic = logic; }
+        internal CustomDialog(DialogPreset preset, IDialogLogic logic) { Preset = preset; Logic = logic; }
         public DialogPreset Preset { get; }
-        public string Text { get; }
         public IDialogLogic Logic { get; }
     }
 
@@ -46,7 +45,7 @@ namespace SOD.Common.Helpers.DialogObjects
         {
             var preset = new DialogPreset { name = text };
             modify?.Invoke(preset);
-            var dialog = new CustomDialog(preset, text, logic);
+            var dialog = new CustomDialog(preset, logic);
             Dialogs.Registered.Add(dialog);
             return dialog;
         }

@@ -12,7 +12,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSaveInEditor = 4, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
@@ -47,8 +47,6 @@ namespace UnityEngine
             copy.name = original.name + "(Clone)";
             return copy;
         }
-
-        public override string ToString() => name;
     }
 
     public class ScriptableObject : Object
@@ -66,7 +64,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -74,7 +71,6 @@ namespace UnityEngine
         }
         public Transform transform { get; private set; }
         public int layer { get; set; }
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -185,7 +181,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
-        public bool sleeping { get; private set; }
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -198,8 +193,8 @@ namespace UnityEngine
             };
         }
 
-        public void WakeUp() => sleeping = false;
-        public void Sleep() => sleeping = true;
+        /// <summary>Nothing sleeps without a simulation, so there is nothing to wake.</summary>
+        public void WakeUp() { }
     }
 
     public class PhysicMaterial : Object
@@ -227,7 +222,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public float distance { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Vector3 point { get; internal set; }
     }
 
     public static class Physics
@@ -251,7 +245,7 @@ namespace UnityEngine
             // As in the engine, a collider the ray starts inside is not hit.
             foreach (var c in Colliders.Where(c => origin != Vector3.Max(c.Min, Vector3.Min(origin, c.Max))))
                 if (Slab(origin, dir, c.Min, c.Max, out float d, out Vector3 n) && d <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = d, normal = n, point = origin + dir * d });
+                    hits.Add(new RaycastHit { collider = c, distance = d, normal = n });
             return hits.ToArray();
         }
 
@@ -358,8 +352,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Abs(float a) => Math.Abs(a);
         public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
         public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
@@ -375,7 +367,6 @@ namespace UnityEngine
         public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        public static int Range(int min, int max) => rng.Next(min, max);
     }
 
     public struct Vector2
