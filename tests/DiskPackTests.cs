@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Host;
 using SoDDiskPack;
@@ -177,6 +178,26 @@ namespace SoDMods.Tests
             finally { NewDisks.DeadliftTiers.Value = "1"; }
             UpgradesController.Instance.UninstallSyncDisk(food);
             Assert.Equal(0.2f, coffee.hydration, 4);
+
+            // Food first found after the multiplier was set is still scaled by it.
+            var cache = (System.Collections.IDictionary)typeof(NewDisks).GetField("foodItems", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (var item in Resources.FindObjectsOfTypeAll<RetailItemPreset>()) Object.Destroy(item);
+            cache.Clear();
+            RetailItemPreset tea = null;
+            try
+            {
+                food = World.Install("Connoisseur");
+                tea = new RetailItemPreset { name = "Tea", hydration = 0.5f };
+                World.Install("Slow Burn");
+                Assert.Equal(0.6f, tea.hydration, 4);
+            }
+            finally
+            {
+                UpgradesController.Instance.UninstallSyncDisk(food);
+                Object.Destroy(tea);
+                cache.Clear();
+                Game.NewCity();
+            }
         }
 
         [Fact]

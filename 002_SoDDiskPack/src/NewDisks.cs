@@ -88,8 +88,8 @@ internal static class NewDisks
                 if (it != null) foodItems[it.Pointer] = (it, it.nourishment, it.hydration, it.alertness, it.energy);
             }
         // Food values are rewritten only when the multiplier changes, since they are always
-        // recomputed from the cached originals.
-        if (System.Math.Abs(food - lastFood) > 0.0001f)
+        // recomputed from the cached originals; with none cached yet, nothing counts as applied.
+        if (foodItems.Count > 0 && System.Math.Abs(food - lastFood) > 0.0001f)
         {
             lastFood = food;
             foreach (var (it, n, h, al, en) in foodItems.Values)
