@@ -76,6 +76,12 @@ namespace SoDMods.Tests
             city.interactableDirectory.Add(later);
             Assert.Same(later, Persistence.FindInteractable(city, 600));
             Assert.Null(Persistence.FindInteractable(city, 9999));
+            // One taken out and another added: the count is the same, and the index is still rebuilt.
+            var added = new Interactable { id = 601 };
+            city.interactableDirectory.Remove(later);
+            city.interactableDirectory.Add(added);
+            Assert.Same(added, Persistence.FindInteractable(city, 601));
+            Assert.Same(first, Persistence.FindInteractable(city, 600));
 
             // Hooked with the setting off: the mod's own search runs and finds the first.
             var harmony = new Harmony(Plugin.GUID);

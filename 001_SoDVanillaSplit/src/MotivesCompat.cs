@@ -12,8 +12,8 @@ namespace SoDVanillaSplit;
 /// <summary>
 /// SOD Motives looks up interactables by id through its FindInteractable
 /// method. That lookup is answered from an index of the city's
-/// interactables instead. The index is rebuilt whenever the list or its
-/// size changes. If anything goes wrong, the original search runs.
+/// interactables instead. The index is rebuilt whenever the list, its
+/// size or its last entry changes. If anything goes wrong, the original search runs.
 /// The number of lookups per second is logged.
 ///
 /// FastMotivesNoteLookup=false turns the replacement off.
@@ -22,6 +22,7 @@ internal static class MotivesCompat
 {
     private static readonly Dictionary<int, Interactable> Index = new();
     private static IntPtr indexedList = IntPtr.Zero;
+    private static IntPtr indexedLast = IntPtr.Zero;
     private static int indexedCount = -1;
     private static bool told;
     private static bool on = true;
@@ -78,8 +79,10 @@ internal static class MotivesCompat
         {
             var list = city?.interactableDirectory;
             if (list == null) return true;
-            // Rebuilt only when the list pointer or its count differs from the last build.
-            if (list.Pointer != indexedList || list.Count != indexedCount)
+            // Rebuilt when the list pointer, its count or its last entry differs from the last
+            // build, so an entry removed and another added between lookups is seen.
+            IntPtr last = list.Count > 0 && list[list.Count - 1] != null ? list[list.Count - 1].Pointer : IntPtr.Zero;
+            if (list.Pointer != indexedList || list.Count != indexedCount || last != indexedLast)
             {
                 Index.Clear();
                 for (int i = 0; i < list.Count; i++)
@@ -90,6 +93,7 @@ internal static class MotivesCompat
                 }
                 indexedList = list.Pointer;
                 indexedCount = list.Count;
+                indexedLast = last;
                 if (!told) { told = true; Plugin.L.LogInfo($"[COMPAT] indexed {Index.Count} objects for SOD Motives"); }
             }
             Index.TryGetValue(id, out Interactable found);
