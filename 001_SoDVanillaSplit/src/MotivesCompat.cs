@@ -81,7 +81,7 @@ internal static class MotivesCompat
             if (list == null) return true;
             // Rebuilt when the list pointer, its count or its last entry differs from the last
             // build, so an entry removed and another added between lookups is seen.
-            IntPtr last = list.Count > 0 && list[list.Count - 1] != null ? list[list.Count - 1].Pointer : IntPtr.Zero;
+            IntPtr last = list.Count > 0 ? list[list.Count - 1]?.Pointer ?? IntPtr.Zero : IntPtr.Zero;
             if (list.Pointer != indexedList || list.Count != indexedCount || last != indexedLast)
             {
                 Index.Clear();
