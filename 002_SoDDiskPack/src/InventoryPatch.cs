@@ -109,8 +109,8 @@ namespace SoDDiskPack
             }
         }
 
-        private static void Grow(FirstPersonItemController __instance, ref int newSize,
-            ref List<FirstPersonItemController.InventorySlot> __state)
+        private static void Grow(FirstPersonItemController fpc, ref int newSize,
+            ref List<FirstPersonItemController.InventorySlot> held)
         {
             int asked = newSize;
             int tier = Plugin.LevelOf("_Deep Pockets");
@@ -119,7 +119,7 @@ namespace SoDDiskPack
             if (Plugin.LevelOf("_Tailored Coat") >= 1) extra += Plugin.CoatUpgradeSlots.Value;
             if (Plugin.LevelOf("_Smuggler's Lining") >= 1) extra += Plugin.LiningUpgradeSlots.Value;
             // The cap never exceeds 18, whatever MaxInventorySlots says.
-            int cap = Math.Min(Plugin.MaxInventorySlots.Value, 18);
+            int cap = Math.Min(Plugin.MaxInventorySlots.Value, BigInventory.Max);
             // The size never drops below what the game asked, even when the cap is lower. Example:
             // asked 4, extra 5, cap 18 gives 9. Asked 14 with cap 10 gives 14.
             int size = Math.Max(asked, Math.Min(asked + extra, cap));
@@ -139,10 +139,10 @@ namespace SoDDiskPack
             newSize = size;
             // The game is only ever handed 12 here. BigInventory keeps the rest, and the finalizer
             // passes them back. Example: a size of 15 still sets newSize to 12.
-            if (size > 12)
+            if (size > BigInventory.GameMax)
             {
-                __state = BigInventory.HoldAside(__instance, size);
-                newSize = 12;
+                held = BigInventory.HoldAside(fpc, size);
+                newSize = BigInventory.GameMax;
             }
         }
 
