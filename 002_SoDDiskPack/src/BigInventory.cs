@@ -80,16 +80,15 @@ internal static class BigInventory
 
                 // Only if that was not enough are slots dropped from the end, their items emptied
                 // first.
-                for (int pass = 1; pass < 2 && normal > target; pass++)
-                    for (int j = slots.Count - 1; j >= 0 && normal > target; j--)
-                    {
-                        var s = slots[j];
-                        if (!IsNormal(s)) continue;
-                        if (s.interactableID >= 0) fpc.EmptySlot(s, false, false, true, true);
-                        if (s.spawnedSegment != null) UnityEngine.Object.Destroy(s.spawnedSegment.gameObject);
-                        slots.RemoveAt(j);
-                        normal--;
-                    }
+                for (int j = slots.Count - 1; j >= 0 && normal > target; j--)
+                {
+                    var s = slots[j];
+                    if (!IsNormal(s)) continue;
+                    if (s.interactableID >= 0) fpc.EmptySlot(s, false, false, true, true);
+                    if (s.spawnedSegment != null) UnityEngine.Object.Destroy(s.spawnedSegment.gameObject);
+                    slots.RemoveAt(j);
+                    normal--;
+                }
 
                 var bio = BioScreenController.Instance;
                 for (int j = 0; j < slots.Count; j++)
