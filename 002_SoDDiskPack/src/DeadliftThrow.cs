@@ -1,10 +1,10 @@
-using BepInEx;
-using BepInEx.Logging;
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace SoDDiskPack
 {
-    // DEADLIFT, throw part. Everything is logged so that the outcome can be
+    // Deadlift: throwing a dragged body. Everything is logged so that the outcome can be
     // read from the log.
     public class DeadliftThrow : MonoBehaviour
     {
@@ -159,8 +159,7 @@ namespace SoDDiskPack
             }
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Rigidbody> parts =
-                    who.GetComponentsInChildren<Rigidbody>();
+                Il2CppArrayBase<Rigidbody> parts = who.GetComponentsInChildren<Rigidbody>();
                 // The part held during the drag is preferred, and the first rigidbody found stands
                 // in without one. With no rigidbody at all, no watch starts.
                 watched = held != null ? held : (parts.Length > 0 ? parts[0] : null);
@@ -269,9 +268,8 @@ namespace SoDDiskPack
         {
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> all =
-                    Physics.RaycastAll(at + Vector3.up * 0.3f, Vector3.down, 60f);
-                System.Collections.Generic.List<RaycastHit> hits = new System.Collections.Generic.List<RaycastHit>();
+                Il2CppStructArray<RaycastHit> all = Physics.RaycastAll(at + Vector3.up * 0.3f, Vector3.down, 60f);
+                List<RaycastHit> hits = new List<RaycastHit>();
                 for (int i = 0; all != null && i < all.Length; i++)
                 {
                     hits.Add(all[i]);
@@ -281,7 +279,7 @@ namespace SoDDiskPack
                     return "nothing below for 60 m";
                 }
                 hits.Sort((x, y) => x.distance.CompareTo(y.distance));
-                System.Collections.Generic.List<string> took = new System.Collections.Generic.List<string>();
+                List<string> took = new List<string>();
                 foreach (RaycastHit hit in hits)
                 {
                     // Skip anything with a rigidbody, such as the body's own parts
@@ -322,10 +320,10 @@ namespace SoDDiskPack
             {
                 // NameToLayer gives -1 for an unknown layer name, and no collider is on that
                 // layer, so nothing would be freed.
-                int downed = LayerMask.NameToLayer("Interactables");
-                foreach (Collider c in (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider>)Physics.OverlapSphere(at, 0.8f))
+                int interactables = LayerMask.NameToLayer("Interactables");
+                foreach (Collider c in Physics.OverlapSphere(at, 0.8f))
                 {
-                    if (c == null || c.isTrigger || c.attachedRigidbody != null || c.gameObject.layer != downed)
+                    if (c == null || c.isTrigger || c.attachedRigidbody != null || c.gameObject.layer != interactables)
                     {
                         continue;
                     }
@@ -386,7 +384,7 @@ namespace SoDDiskPack
             {
                 return;
             }
-            float dist = UnityEngine.Vector3.Distance(target.position, player.transform.position);
+            float dist = Vector3.Distance(target.position, player.transform.position);
             // Coming back within 2.5 m restarts the one-second count.
             if (dist < 2.5f)
             {
@@ -408,14 +406,12 @@ namespace SoDDiskPack
 
         // Logs up to 12 static colliders around a point, with their parents,
         // layer and whether they are triggers.
-        private static void Caught(UnityEngine.Vector3 at, string what)
+        private static void Caught(Vector3 at, string what)
         {
-            Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider> near =
-                Physics.OverlapSphere(at, 0.7f);
-            System.Collections.Generic.List<string> who = new System.Collections.Generic.List<string>();
+            List<string> who = new List<string>();
             // Unlike Below, triggers are listed too, and names carry up to two parent levels, as
             // grandparent/parent/name.
-            foreach (Collider c in (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Collider>)near)
+            foreach (Collider c in Physics.OverlapSphere(at, 0.7f))
             {
                 if (c == null || c.attachedRigidbody != null)
                 {
