@@ -1,5 +1,5 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace SoDDiskPack
@@ -21,11 +21,9 @@ namespace SoDDiskPack
         private static PhysicMaterial slick;
 
         private Human who;
-        private UnityEngine.Rigidbody held;
-        private readonly System.Collections.Generic.List<UnityEngine.Rigidbody> parts =
-            new System.Collections.Generic.List<UnityEngine.Rigidbody>();
-        private readonly System.Collections.Generic.List<(Collider, PhysicMaterial)> mats =
-            new System.Collections.Generic.List<(Collider, PhysicMaterial)>();
+        private Rigidbody held;
+        private readonly List<Rigidbody> parts = new List<Rigidbody>();
+        private readonly List<(Collider, PhysicMaterial)> mats = new List<(Collider, PhysicMaterial)>();
         private int errors;
 
         public EasyDrag(System.IntPtr ptr) : base(ptr) { }
@@ -104,7 +102,7 @@ namespace SoDDiskPack
                 slick.hideFlags = HideFlags.HideAndDontSave;
             }
 
-            foreach (var r in h.GetComponentsInChildren<UnityEngine.Rigidbody>())
+            foreach (var r in h.GetComponentsInChildren<Rigidbody>())
                 if (r != null) parts.Add(r);
             foreach (var c in h.GetComponentsInChildren<Collider>())
                 if (c != null && !c.isTrigger && c.attachedRigidbody != null)

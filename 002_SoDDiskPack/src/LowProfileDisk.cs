@@ -1,10 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using HarmonyLib;
 
@@ -46,12 +42,12 @@ namespace SoDDiskPack
         static float levelAt = -10f;
     }
 
-    [HarmonyLib.HarmonyPatch]
+    [HarmonyPatch]
     internal static class LowProfileHooks
     {
         /// <summary>Installed: a fine assessed on you comes out smaller.</summary>
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPatch(typeof(StatusController.StatusCount), nameof(StatusController.StatusCount.GetPenaltyAmount))]
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(StatusController.StatusCount), nameof(StatusController.StatusCount.GetPenaltyAmount))]
         static void Fine(ref int __result)
         {
             try
@@ -67,8 +63,8 @@ namespace SoDDiskPack
 
         /// <summary>Tier 1: bracket every player footstep with its hearing range shortened, so listeners work off
         /// the shorter figure.</summary>
-        [HarmonyLib.HarmonyPrefix]
-        [HarmonyLib.HarmonyPatch(typeof(AudioController), nameof(AudioController.PlayWorldFootstep))]
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(AudioController), nameof(AudioController.PlayWorldFootstep))]
         static void StepOn(AudioEvent eventPreset, Actor actor, out float __state)
         {
             // NaN marks "range untouched", so StepOff restores only what StepOn actually changed.
@@ -90,8 +86,8 @@ namespace SoDDiskPack
         /// A finalizer runs even when PlayWorldFootstep throws, so the shortened range on the
         /// shared preset is always put back.
         /// </summary>
-        [HarmonyLib.HarmonyFinalizer]
-        [HarmonyLib.HarmonyPatch(typeof(AudioController), nameof(AudioController.PlayWorldFootstep))]
+        [HarmonyFinalizer]
+        [HarmonyPatch(typeof(AudioController), nameof(AudioController.PlayWorldFootstep))]
         static void StepOff(AudioEvent eventPreset, float __state)
         {
             try
@@ -103,8 +99,8 @@ namespace SoDDiskPack
 
         /// <summary>Tier 2: swap a frightened actor's reaction to you for "Cowering". NPCs are governed by NewAIController.
         /// The swap applies to an actor who has decided to flee/fight/raise the alarm *because of the player*.</summary>
-        [HarmonyLib.HarmonyPrefix]
-        [HarmonyLib.HarmonyPatch(typeof(NewAIController), nameof(NewAIController.CreateNewAction))]
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(NewAIController), nameof(NewAIController.CreateNewAction))]
         static void Action(NewAIController __instance, NewAIGoal newGoal, ref AIActionPreset newPreset)
         {
             try

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace SoDDiskPack
@@ -19,7 +17,7 @@ namespace SoDDiskPack
         /// <summary>
         /// Bound in Register and read in OnDialogExecute.
         /// </summary>
-        internal static BepInEx.Configuration.ConfigEntry<int> MinClues;
+        internal static ConfigEntry<int> MinClues;
 
         // The witness who just refused, the person on the card, and the card's keys.
         internal static Human Witness;
@@ -338,7 +336,7 @@ namespace SoDDiskPack
     // Switchable through the PinNamedPerson setting.
     internal static class NamePin
     {
-        internal static BepInEx.Configuration.ConfigEntry<bool> Enabled;
+        internal static ConfigEntry<bool> Enabled;
 
         // The open case that holds the given case element, or null.
         internal static Case CaseOf(Case.CaseElement element)
