@@ -1,6 +1,3 @@
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using UnityEngine;
-
 namespace SoDDiskPack
 {
     // ---------------------------------------------------------------------

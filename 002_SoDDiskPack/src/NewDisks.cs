@@ -1,11 +1,7 @@
-using System.Collections;
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 
 namespace SoDDiskPack;
@@ -70,8 +66,8 @@ internal static class NewDisks
         // Deadlift is kept between 1 and 3 whatever the config says; 1 leaves the drag speed
         // untouched.
         DragMult = Mathf.Clamp(Pick(DeadliftTiers, deadlift, 1f), 1f, 3f);
-            // Restores the stored drag pull if one exists; nothing in this class ever sets it.
-            if (baseDragForce.HasValue) gc.dragForceAmount = baseDragForce.Value;
+        // Restores the stored drag pull if one exists; nothing in this class ever sets it.
+        if (baseDragForce.HasValue) gc.dragForceAmount = baseDragForce.Value;
         CrouchMult = Pick(ProwlerTiers, prowler, 1f);
         HitMult = Pick(HeavyTiers, heavy, 1f);
         // The knock-out force is scaled from the game's value, captured once.
