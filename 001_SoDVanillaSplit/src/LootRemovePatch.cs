@@ -5,10 +5,10 @@ namespace SoDVanillaSplit;
 [HarmonyPatch(typeof(InteriorCreator), nameof(InteriorCreator.StartLoading))]
 public static class LootRemovePatch
 {
-    private static bool _loggedFirstCall = false; // diagnóstico one-shot
+    private static bool _loggedFirstCall = false; // one-shot diagnostic
 
-    // Prefix sobre toda generación de chunk: antes de que el game construya loot/disco pools,
-    // borrar partos de allSyncDisks.
+    // Prefix on every chunk generation: before the game builds its loot and disk pools, the
+    // parents are taken out of allSyncDisks.
     private static void Prefix()
     {
         // Runs once, before any removal and whatever RemoveParents says, so it counts the parents

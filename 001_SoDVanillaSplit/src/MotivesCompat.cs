@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Logging;
-using Il2CppInterop.Runtime;
-using Harmony = HarmonyLib.Harmony;
-using AccessTools = HarmonyLib.AccessTools;
-using HarmonyMethod = HarmonyLib.HarmonyMethod;
+using HarmonyLib;
 
 namespace SoDVanillaSplit;
 
